@@ -487,7 +487,6 @@ namespace Autodesk.Revit.DB
         internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, Binding>> items) { this.items = items; }
         public bool MoveNext() => ++at < items.Count;
         public Definition Key => items[at].Key;
-        public Binding Current => items[at].Value;
     }
 
     // ---- finding elements ----

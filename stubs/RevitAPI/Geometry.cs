@@ -28,7 +28,6 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public XYZ Normalize() { double l = GetLength(); return l == 0 ? this : this / l; }
-        public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
 
         /// The area vector of a closed polygon: its length is the area, its direction the side it turns about.
         internal static XYZ Area(IList<XYZ> p) =>
@@ -92,14 +91,12 @@ namespace Autodesk.Revit.DB
 
     // ---- curves ----
 
-    public abstract class Curve : GeometryObject
+    public abstract class Curve
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract IList<XYZ> Tessellate();
         public abstract double Distance(XYZ p);
         internal abstract Curve Reversed();
-        internal override IEnumerable<XYZ> Points => Tessellate();
-        internal override GeometryObject Transformed(Transform t) => throw new NotSupportedException();
     }
 
     public class Line : Curve

@@ -65,7 +65,6 @@ namespace Autodesk.Revit.UI
         internal bool shown;
         internal DockablePane(string title, DockablePaneProviderData data) { this.title = title; this.data = data; }
         public void Show() { shown = true; Console.WriteLine("pane " + title + " shown"); }
-        public bool IsShown() => shown;
     }
 
     public abstract class RibbonItemData

@@ -365,11 +365,11 @@ namespace Ixmelin.Revit
             }
         }
 
-        /// <summary>Rooms are keyed by ElementId; "rvt:&lt;id&gt;" round-trips through the scene.</summary>
+        /// <summary>Rooms are keyed by UniqueId; "rvt:&lt;UniqueId&gt;" round-trips through the scene.</summary>
         static Room RoomByKey(Document doc, string key)
         {
-            // Keys look like "rvt:1234"; the part after the prefix is passed to GetElement as a
-            // unique id string.
+            // Keys are RoomReader.KeyOf's, "rvt:" plus the room's UniqueId; the part after the prefix
+            // is passed to GetElement as a unique id string.
             if (key == null || !key.StartsWith("rvt:")) return null;
             return doc.GetElement(key.Substring(4)) as Room;
         }
@@ -413,7 +413,7 @@ namespace Ixmelin.Revit
                 });
                 return;
             }
-            double roomElev = roomEl.Level?.Elevation ?? 0;
+            double roomElev = roomEl.Level?.ProjectElevation ?? 0;
             // Elevation is taken from the Revit level, not from the scene, so cabinets sit on the
             // room's real level. Rooms with no level sit at 0.
             scene.elevation = Mm.FromFeet(roomElev);
@@ -479,7 +479,7 @@ namespace Ixmelin.Revit
                 return;
             }
             Room roomEl = RoomByKey(doc, LastRoom);
-            var edits = Edits.Read(doc, LastRoom, roomEl?.Level?.Elevation ?? 0, Known(LastRoom));
+            var edits = Edits.Read(doc, LastRoom, roomEl?.Level?.ProjectElevation ?? 0, Known(LastRoom));
             if (always || edits.Any) Call("ixmelinRoomEdits", edits);
         }
 
@@ -496,7 +496,7 @@ namespace Ixmelin.Revit
             UIDocument ui = app.ActiveUIDocument;
             if (ui == null) return;
             Room roomEl = LastRoom == null ? null : RoomByKey(ui.Document, LastRoom);
-            object payload = HostConvert.Payload(ui, roomEl?.Level?.Elevation ?? 0);
+            object payload = HostConvert.Payload(ui, roomEl?.Level?.ProjectElevation ?? 0);
             // Nothing in the selection could be converted
             if (!((System.Collections.IList)payload.GetType().GetProperty("objects").GetValue(payload)).Cast<object>().Any())
             {

@@ -453,6 +453,9 @@ namespace Ixmelin.Revit
         private static CurveLoop Loop(double[][] pts, double z)
         {
             var xs = pts.Select(p => new XYZ(Mm.ToFeet(p[0]), Mm.ToFeet(p[1]), z)).ToList();
+            // A corner under 1 mm from the next is dropped so that its neighbours join: Revit draws no
+            // line shorter than its short-curve tolerance (about 0.8 mm).
+            xs = xs.Where((p, i) => p.DistanceTo(xs[(i + 1) % xs.Count]) >= Mm.ToFeet(1.0)).ToList();
             var loop = new CurveLoop();
             for (int i = 0; i < xs.Count; i++)
             {

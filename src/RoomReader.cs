@@ -70,8 +70,9 @@ namespace Ixmelin.Revit
 
             // 2. The level and its height.
             var level = room.Level;
-            // A room with no level is measured from elevation zero.
-            double zLevel = level?.Elevation ?? 0;
+            // Geometry is in the model's internal coordinates, so the level's height is taken from the
+            // internal origin, not from the elevation base; a room with no level is measured from zero.
+            double zLevel = level?.ProjectElevation ?? 0;
             // Zero or negative unbounded height is treated as unknown and leaves as a null height.
             double height = room.UnboundedHeight > 0 ? room.UnboundedHeight : 0;
 

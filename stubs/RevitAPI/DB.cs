@@ -304,7 +304,14 @@ namespace Autodesk.Revit.DB
     }
 
     public class ElementType : Element { internal ElementType(Document d) : base(d) { } }
-    public class Level : Element { internal Level(Document d) : base(d) { } public double Elevation { get; internal set; } }
+    /// Elevation is measured from the model's elevation base (its project base point), ProjectElevation from
+    /// the internal origin, where all geometry is.
+    public class Level : Element
+    {
+        internal Level(Document d) : base(d) { }
+        public double Elevation { get; internal set; }
+        public double ProjectElevation { get; internal set; }
+    }
     public class Wall : Element { internal Wall(Document d) : base(d) { } public double Width { get; internal set; } }
     public class FamilySymbol : ElementType { internal FamilySymbol(Document d) : base(d) { } }
 

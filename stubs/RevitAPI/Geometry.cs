@@ -103,7 +103,9 @@ namespace Autodesk.Revit.DB
     {
         readonly XYZ a, b;
         Line(XYZ a, XYZ b) { this.a = a; this.b = b; }
-        public static Line CreateBound(XYZ a, XYZ b) => new(a, b);
+        /// Revit refuses a line shorter than its short-curve tolerance, about 0.8 mm.
+        public static Line CreateBound(XYZ a, XYZ b) =>
+            a.DistanceTo(b) < 0.8 / 304.8 ? throw new ArgumentException("The curve is too short for Revit's tolerance.") : new(a, b);
         public override XYZ GetEndPoint(int i) => i == 0 ? a : b;
         public override IList<XYZ> Tessellate() => new List<XYZ> { a, b };
         internal override Curve Reversed() => new Line(b, a);
@@ -342,7 +344,7 @@ namespace Autodesk.Revit.DB.Architecture
         /// Inside the outer loop, outside the inner ones, and between the level and the room's height.
         public bool IsPointInRoom(XYZ p)
         {
-            double z = Level?.Elevation ?? 0;
+            double z = Level?.ProjectElevation ?? 0;
             if (loops.Count == 0 || p.Z < z || p.Z > z + UnboundedHeight) return false;
             int crossings = 0;
             foreach (var r in Rings)
@@ -357,7 +359,7 @@ namespace Autodesk.Revit.DB.Architecture
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
             var b = BoundingBoxXYZ.Around(Rings.SelectMany(r => r));
-            double z = Level?.Elevation ?? 0;
+            double z = Level?.ProjectElevation ?? 0;
             return b == null ? null : new BoundingBoxXYZ { Min = new XYZ(b.Min.X, b.Min.Y, z), Max = new XYZ(b.Max.X, b.Max.Y, z + UnboundedHeight) };
         }
     }

@@ -33,7 +33,9 @@ namespace Autodesk.Revit.DB
                 return e;
             }
 
-            foreach (var j in m["levels"]) Add(new Level(doc) { Elevation = Ft(j["elevation"]) }, j, BuiltInCategory.OST_Levels);
+            // A level's elevation in the file is from the internal origin; "base" raises the elevation base above it.
+            foreach (var j in m["levels"])
+                Add(new Level(doc) { ProjectElevation = Ft(j["elevation"]), Elevation = Ft(j["elevation"]) - Ft(m["base"]) }, j, BuiltInCategory.OST_Levels);
             foreach (var j in m["walls"]) Add(new Wall(doc) { Width = Ft(j["width"]) }, j, BuiltInCategory.OST_Walls);
             foreach (var j in m["instances"])
             {
@@ -51,7 +53,7 @@ namespace Autodesk.Revit.DB
                 var level = (Level)named[(string)j["level"]];
                 var room = Add(new Room(doc) { Number = (string)j["number"], Level = level, UnboundedHeight = Ft(j["height"]) }, j, BuiltInCategory.OST_Rooms);
                 room.builtIn[BuiltInParameter.ROOM_NAME] = new Parameter(room, "Name", StorageType.String, room.name);
-                XYZ At(JToken p) => new(Ft(p[0]), Ft(p[1]), level.Elevation);
+                XYZ At(JToken p) => new(Ft(p[0]), Ft(p[1]), level.ProjectElevation);
                 room.loops = (j["loops"] ?? new JArray()).Select(l => (IList<BoundarySegment>)l.Select(s => new BoundarySegment(
                     s["through"] == null ? Line.CreateBound(At(s["a"]), At(s["b"])) : Arc.Create(At(s["a"]), At(s["b"]), At(s["through"])),
                     named[(string)s["by"]].Id)).ToList()).ToList();

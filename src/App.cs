@@ -51,12 +51,12 @@ namespace Ixmelin.Revit
             // A small Ixmelin tab with two buttons.
             try { app.CreateRibbonTab("Ixmelin"); } catch { /* already there: keep it */ }
             RibbonPanel panel = app.CreateRibbonPanel("Ixmelin", "Cabinetry");
-            string clsPath = Assembly.GetExecutingAssembly().Location;
-            panel.AddItem(new PushButtonData("IxmelinOpen", "Ixmelin", clsPath, typeof(OpenCommand).FullName)
+            string assemblyPath = Assembly.GetExecutingAssembly().Location;
+            panel.AddItem(new PushButtonData("IxmelinOpen", "Ixmelin", assemblyPath, typeof(OpenCommand).FullName)
             {
                 ToolTip = "Open the Ixmelin pane: design, engineer and price cabinetry for this model."
             });
-            panel.AddItem(new PushButtonData("IxmelinRoom", "Design\nthis room", clsPath, typeof(RoomCommand).FullName)
+            panel.AddItem(new PushButtonData("IxmelinRoom", "Design\nthis room", assemblyPath, typeof(RoomCommand).FullName)
             {
                 ToolTip = "Design the cabinetry of the selected room in Ixmelin (pick one if none is selected)."
             });
@@ -142,7 +142,7 @@ namespace Ixmelin.Revit
         CoreWebView2 web;
         bool ready;
         public bool   Building;
-        /// <summary>Revit element id of the room the job in this model was built from.</summary>
+        /// <summary>Key of the room the job in this model was built from (RoomReader.KeyOf).</summary>
         public string LastRoom;
 
         readonly ConcurrentQueue<Action<UIApplication>> work = new ConcurrentQueue<Action<UIApplication>>();

@@ -52,7 +52,7 @@ namespace Ixmelin.Revit
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var r = new Report();
-            var kext = new ElementId(BuiltInCategory.OST_Casework);
+            var casework = new ElementId(BuiltInCategory.OST_Casework);
             Params.Ensure(doc);
 
             // Only pieces of this scene's room are considered, so cabinets and slabs stored for
@@ -126,7 +126,7 @@ namespace Ixmelin.Revit
                             // The instance is deleted before the new one is placed; the type stays
                             // because it is passed on to Place and must not be removed.
                             doc.Delete(ds.Id);
-                            Place(c, oldType, kext, z0, scene.room, frame, size);
+                            Place(c, oldType, casework, z0, scene.room, frame, size);
                             r.moved.Add(c.id);
                             continue;
                         }
@@ -141,9 +141,9 @@ namespace Ixmelin.Revit
 
                     // The type name carries the id as well as code and label, so two cabinets with
                     // equal code and label still get distinct type names.
-                    var type = DirectShapeType.Create(doc, "Ixmelin " + c.code + " " + c.label + " " + c.id, kext);
+                    var type = DirectShapeType.Create(doc, "Ixmelin " + c.code + " " + c.label + " " + c.id, casework);
                     type.SetShape(Shape(c));
-                    Place(c, type.Id, kext, z0, scene.room, frame, size);
+                    Place(c, type.Id, casework, z0, scene.room, frame, size);
                     r.built.Add(c.id);
                 }
                 catch (Exception e) { r.errors.Add(c.code + ": " + e.Message); }
@@ -163,7 +163,7 @@ namespace Ixmelin.Revit
                     // Slabs with too few corners, under 0.5 mm thick or with a collapsed outline
                     // give no solid and are skipped without an error.
                     if (solid == null) continue;
-                    var ds = DirectShape.CreateElement(doc, kext);
+                    var ds = DirectShape.CreateElement(doc, casework);
                     ds.ApplicationId = "Ixmelin";
                     // Format is room/kind/index, for example "K1/worktop/0"; the index counts
                     // slabs actually created.

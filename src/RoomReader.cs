@@ -43,13 +43,13 @@ namespace Ixmelin.Revit
             var walls = new List<object>();
             // Only walls of the chosen outer loop go in here; openings hosted elsewhere are later
             // skipped.
-            var named = new HashSet<ElementId>();
+            var roomWalls = new HashSet<ElementId>();
             foreach (var s in loop)
             {
                 var curve = s.GetCurve();
                 var host = doc.GetElement(s.ElementId);
                 var wall = host as Wall;
-                if (wall != null) named.Add(wall.Id);
+                if (wall != null) roomWalls.Add(wall.Id);
                 // Arcs and other curves are tessellated into chords; each chord leaves as its own
                 // segment flagged arc, so a curved wall becomes several short walls.
                 var pts = curve is Line
@@ -86,7 +86,7 @@ namespace Ixmelin.Revit
                 // Only the door and window categories count; any other family instance is skipped
                 // here.
                 if (!(isDoor || isWindow)) continue;           // generic models stay furniture
-                if (fi.Host == null || !named.Contains(fi.Host.Id)) continue;   // not in this room's walls
+                if (fi.Host == null || !roomWalls.Contains(fi.Host.Id)) continue;   // not in this room's walls
                 var lp = fi.Location as LocationPoint;
                 if (lp == null) continue;
                 // Width parameters are tried in order, on the instance first and then on its type;
@@ -120,13 +120,13 @@ namespace Ixmelin.Revit
             //    Only those: a desk, a chair and a plant are the designer's furnishing,
             //    not the room's shape; a door or a window is not an obstacle at all.
             var obstacles = new List<object>();
-            var near = new ElementMulticategoryFilter(new List<BuiltInCategory> { BuiltInCategory.OST_Columns, BuiltInCategory.OST_StructuralColumns });
+            var columns = new ElementMulticategoryFilter(new List<BuiltInCategory> { BuiltInCategory.OST_Columns, BuiltInCategory.OST_StructuralColumns });
             // A room with no bounding box yields no obstacles at all.
             var bb = room.get_BoundingBox(null);
             if (bb != null)
             {
                 var inBox = new BoundingBoxIntersectsFilter(new Outline(bb.Min, bb.Max));
-                foreach (var el in new FilteredElementCollector(doc).WherePasses(near).WherePasses(inBox).WhereElementIsNotElementType())
+                foreach (var el in new FilteredElementCollector(doc).WherePasses(columns).WherePasses(inBox).WhereElementIsNotElementType())
                 {
                     var cb = el.get_BoundingBox(null);
                     if (cb == null) continue;

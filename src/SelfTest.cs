@@ -83,8 +83,8 @@ namespace Ixmelin.Revit
 
                 // 1. Read the room and hand it over.
                 var warnings = new System.Collections.Generic.List<string>();
-                var reader = RoomReader.Read(doc, target, warnings);
-                Write("room.json", new { room = reader, warnings, name = target.Name, area_m2 = Math.Round(Mm.FromFeet(Mm.FromFeet(target.Area)) / 1e6, 2) });
+                var payload = RoomReader.Read(doc, target, warnings);
+                Write("room.json", new { room = payload, warnings, name = target.Name, area_m2 = Math.Round(Mm.FromFeet(Mm.FromFeet(target.Area)) / 1e6, 2) });
                 Log("room read: " + target.Name);
 
                 // 2. Wait for the scene the app wrote from that room, and give it a moment to land.

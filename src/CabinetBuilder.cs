@@ -334,7 +334,7 @@ namespace Ixmelin.Revit
         private static bool Upright(double[][] c)
         {
             for (int i = 0; i < 4; i++)
-                if (System.Math.Abs(c[i][0] - c[i + 4][0]) > 0.5 || System.Math.Abs(c[i][1] - c[i + 4][1]) > 0.5) return false;
+                if (Math.Abs(c[i][0] - c[i + 4][0]) > 0.5 || Math.Abs(c[i][1] - c[i + 4][1]) > 0.5) return false;
             return true;
         }
 

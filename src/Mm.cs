@@ -1,4 +1,4 @@
-using System;
+using Autodesk.Revit.DB;
 
 namespace Ixmelin.Revit
 {
@@ -15,13 +15,13 @@ namespace Ixmelin.Revit
         public static double FromFeet(double ft) => ft * PerFoot;
 
         /// A point in millimetres, relative to the room's base level, as a point in feet in the model.
-        public static Autodesk.Revit.DB.XYZ Point(double[] p, double z0 = 0) =>
-            new Autodesk.Revit.DB.XYZ(ToFeet(p[0]), ToFeet(p[1]), ToFeet(p[2]) + z0);
+        public static XYZ Point(double[] p, double z0 = 0) =>
+            new XYZ(ToFeet(p[0]), ToFeet(p[1]), ToFeet(p[2]) + z0);
 
         /// <summary>
         /// Returns a unit vector; a zero vector cannot be normalised.
         /// </summary>
-        public static Autodesk.Revit.DB.XYZ Dir(double[] v) =>
-            new Autodesk.Revit.DB.XYZ(v[0], v[1], v[2]).Normalize();
+        public static XYZ Dir(double[] v) =>
+            new XYZ(v[0], v[1], v[2]).Normalize();
     }
 }

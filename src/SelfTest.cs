@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Newtonsoft.Json;
@@ -16,10 +18,10 @@ namespace Ixmelin.Revit
         static readonly JsonSerializerSettings Out = new JsonSerializerSettings
         {
             NullValueHandling = NullValueHandling.Ignore,
-            Formatting = Newtonsoft.Json.Formatting.Indented,
+            Formatting = Formatting.Indented,
         };
 
-        public static void Arm(Autodesk.Revit.UI.UIControlledApplication app, string folder)
+        public static void Arm(UIControlledApplication app, string folder)
         {
             dir = folder;
             Directory.CreateDirectory(dir);
@@ -65,8 +67,8 @@ namespace Ixmelin.Revit
             var doc = app.OpenDocumentFile(model);
             try
             {
-                var rooms = new Autodesk.Revit.DB.FilteredElementCollector(doc)
-                    .OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_Rooms)
+                var rooms = new FilteredElementCollector(doc)
+                    .OfCategory(BuiltInCategory.OST_Rooms)
                     .OfType<Autodesk.Revit.DB.Architecture.Room>()
                     .Where(r => r.Area > 0).ToList();
                 Log($"{rooms.Count} placed rooms");
@@ -82,7 +84,7 @@ namespace Ixmelin.Revit
                     ?? rooms.Where(r => Mm.FromFeet(Mm.FromFeet(r.Area)) / 1e6 <= 40).OrderByDescending(r => r.Area).First();
 
                 // 1. Read the room and hand it over.
-                var warnings = new System.Collections.Generic.List<string>();
+                var warnings = new List<string>();
                 var payload = RoomReader.Read(doc, target, warnings);
                 Write("room.json", new { room = payload, warnings, name = target.Name, area_m2 = Math.Round(Mm.FromFeet(Mm.FromFeet(target.Area)) / 1e6, 2) });
                 Log("room read: " + target.Name);
@@ -104,7 +106,7 @@ namespace Ixmelin.Revit
 
                 // 3. Build it, twice, and report both runs.
                 CabinetBuilder.Report report;
-                using (var t = new Autodesk.Revit.DB.Transaction(doc, "Ixmelin self-test: build"))
+                using (var t = new Transaction(doc, "Ixmelin self-test: build"))
                 {
                     t.Start();
                     report = new CabinetBuilder(doc).Build(scene);
@@ -113,7 +115,7 @@ namespace Ixmelin.Revit
                 CabinetBuilder.Report second;
                 // The same scene is built a second time in its own transaction so both reports can
                 // be compared and a repeat build can be checked in the model.
-                using (var t = new Autodesk.Revit.DB.Transaction(doc, "Ixmelin self-test: build again"))
+                using (var t = new Transaction(doc, "Ixmelin self-test: build again"))
                 {
                     t.Start();
                     second = new CabinetBuilder(doc).Build(scene);
@@ -131,7 +133,7 @@ namespace Ixmelin.Revit
                     second,
                     cabinets = cabs.Count,
                     slabs = built.Count(p => p.Value.Kind == "slab"),
-                    types_in_model = new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.DirectShapeType)).GetElementCount(),
+                    types_in_model = new FilteredElementCollector(doc).OfClass(typeof(DirectShapeType)).GetElementCount(),
                     category = sample.Category?.Name,
                     frames = cabs.Select(c => new { c.Value.Id, c.Value.Frame, actual = CabinetBuilder.FrameOf(c.Key, elev) }).ToList(),
                     parameters = new[] { "WK Cabinet ID", "WK Room", "WK Type", "WK Code", "WK Revision", "WK Parts", "WK Carcass" }
@@ -142,16 +144,16 @@ namespace Ixmelin.Revit
                         height = Params.GetLength(sample, "WK Height"),
                         depth = Params.GetLength(sample, "WK Depth"),
                     },
-                    solids = sample.get_Geometry(new Autodesk.Revit.DB.Options()).OfType<Autodesk.Revit.DB.GeometryInstance>()
-                        .SelectMany(g => g.GetInstanceGeometry()).OfType<Autodesk.Revit.DB.Solid>().Count(s => s.Volume > 0),
+                    solids = sample.get_Geometry(new Options()).OfType<GeometryInstance>()
+                        .SelectMany(g => g.GetInstanceGeometry()).OfType<Solid>().Count(s => s.Volume > 0),
                 });
                 Log("built");
 
                 // 5. The user works the model: move one, copy one, delete one, resize one.
                 var ours = scene.cabinets.Select(c => cabs.First(x => x.Value.Id == c.id).Key).ToList();
                 var placed = scene.cabinets.Select(c => c.id).ToList();
-                var tweaked = new System.Collections.Generic.Dictionary<string, string>();
-                using (var t = new Autodesk.Revit.DB.Transaction(doc, "Ixmelin self-test: user edits"))
+                var tweaked = new Dictionary<string, string>();
+                using (var t = new Transaction(doc, "Ixmelin self-test: user edits"))
                 {
                     t.Start();
                     // Each edit needs enough cabinets: the move always runs, the copy needs two,
@@ -159,12 +161,12 @@ namespace Ixmelin.Revit
                     var moved = ours[0];
                     var along = Mm.Dir(scene.cabinets[0].xaxis);
                     // The move is 100 mm along the cabinet's own x axis, converted to feet.
-                    Autodesk.Revit.DB.ElementTransformUtils.MoveElement(doc, moved.Id, along * Mm.ToFeet(100));
+                    ElementTransformUtils.MoveElement(doc, moved.Id, along * Mm.ToFeet(100));
                     tweaked["moved"] = scene.cabinets[0].id;
                     if (ours.Count > 1)
                     {
                         // The copy is lifted 900 mm straight up.
-                        var copy = Autodesk.Revit.DB.ElementTransformUtils.CopyElement(doc, ours[1].Id, new Autodesk.Revit.DB.XYZ(0, 0, Mm.ToFeet(900)));
+                        var copy = ElementTransformUtils.CopyElement(doc, ours[1].Id, new XYZ(0, 0, Mm.ToFeet(900)));
                         tweaked["copied"] = $"{scene.cabinets[1].id} -> {string.Join(",", copy.Select(x => x.IntegerValue))}";
                     }
                     if (ours.Count > 2) { doc.Delete(ours[2].Id); tweaked["deleted"] = scene.cabinets[2].id; }

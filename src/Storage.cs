@@ -48,7 +48,7 @@ namespace Ixmelin.Revit
             return b.Finish();
         }
 
-        public static string ReadJob(Autodesk.Revit.DB.Document doc)
+        public static string ReadJob(Document doc)
         {
             var schema = JobSchema();
             var ds = new FilteredElementCollector(doc).OfClass(typeof(DataStorage))
@@ -56,7 +56,7 @@ namespace Ixmelin.Revit
             return ds?.GetEntity(schema).Get<string>("Json");
         }
 
-        public static void WriteJob(Autodesk.Revit.DB.Document doc, string json)
+        public static void WriteJob(Document doc, string json)
         {
             var schema = JobSchema();
             var ds = new FilteredElementCollector(doc).OfClass(typeof(DataStorage))
@@ -75,7 +75,7 @@ namespace Ixmelin.Revit
             public string Kind, Id, Rev, Code, Label, Frame, Size, Room;
         }
 
-        public static Piece Read(Autodesk.Revit.DB.Element el)
+        public static Piece Read(Element el)
         {
             if (el == null) return null;
             var schema = PieceSchema();
@@ -97,7 +97,7 @@ namespace Ixmelin.Revit
             };
         }
 
-        public static void Write(Autodesk.Revit.DB.Element el, Piece p)
+        public static void Write(Element el, Piece p)
         {
             // Every field is written, with null stored as empty, so Read returns empty strings and
             // never null for a piece that has been stored.

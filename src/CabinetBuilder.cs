@@ -120,8 +120,6 @@ namespace Ixmelin.Revit
                         // the existing type is reused under the new transform.
                         if (hit.Value.Rev == c.rev)
                         {
-                            // Same geometry, new place: the type is reused, only the
-                            // instance is replaced.
                             var oldType = ds.GetTypeId();
                             // The instance is deleted before the new one is placed; the type stays
                             // because it is passed on to Place and must not be removed.
@@ -369,7 +367,6 @@ namespace Ixmelin.Revit
             XYZ axis = (p1 - p0).Normalize();
             var pl = Plane.CreateByNormalAndOrigin(axis, p0);
             double rf = Mm.ToFeet(y.r);
-            // Two half arcs make the closed circle.
             var loop = new CurveLoop();
             // One full circle cannot be a single arc, so two halves form the closed loop.
             loop.Append(Arc.Create(pl, rf, 0, Math.PI));

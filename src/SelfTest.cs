@@ -100,8 +100,8 @@ namespace Ixmelin.Revit
                 var scene = JsonConvert.DeserializeObject<HostScene>(File.ReadAllText(scenePath));
                 // The scene's elevation is set here in millimetres, while elev stays in feet for
                 // the readers below.
-                scene.elevation = Mm.FromFeet(target.Level?.ProjectElevation ?? 0);
                 double elev = target.Level?.ProjectElevation ?? 0;
+                scene.elevation = Mm.FromFeet(elev);
                 Log($"scene: {scene.cabinets.Count} cabinets, {scene.slabs.Count} slabs");
 
                 // 3. Build it, twice, and report both runs.
